@@ -1,0 +1,21 @@
+using System;
+
+namespace Selrifen.Patcher.Source_files
+{
+    class ListProcessor
+    {
+        public ListProcessor() { }
+
+        // un nom reserve est sorti de la liste (jamais une erreur)
+        public static void AddFile(string File)
+        {
+            Globals.File result = new Globals.File();
+            result.Name = File.Split(' ')[0];
+            result.Hash = File.Split(' ')[1];
+            result.Size = Convert.ToInt64(File.Split(' ')[2]);
+            if (VerifCache.IsReserved(result.Name))
+                return;
+            Globals.Files.Add(result);
+        }
+    }
+}
