@@ -13,5 +13,14 @@ namespace Selrifen.Patcher.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://patcher.example/")]
+        public string ServerURL {
+            get {
+                return ((string)(this["ServerURL"]));
+            }
+        }
     }
 }

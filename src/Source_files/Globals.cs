@@ -9,7 +9,7 @@ namespace Selrifen.Patcher.Source_files
 
         public static pForm pForm;
 
-        public static string ServerURL = "http://patcher.example/";
+        public static string ServerURL = Properties.Settings.Default.ServerURL;
         public static string PatchlistName = "patchlist.php";
         public static string BannerName = "banniere.txt";
         public static List<File> Files = new List<File>();

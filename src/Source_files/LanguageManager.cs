@@ -172,7 +172,7 @@ namespace Selrifen.Patcher.Source_files
 
         private static void LoadDefaultTexts()
         {
-            CurrentTexts = new Dictionary<string, string>(BuiltInEn);
+            CurrentTexts = new Dictionary<string, string>(LoadedLanguage == "fr" ? BuiltInFr : BuiltInEn);
         }
     }
 }

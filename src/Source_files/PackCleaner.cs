@@ -41,6 +41,7 @@ namespace Selrifen.Patcher.Source_files
 
             // Nouveau catalogue par pack, depuis ce que le serveur vient de lister
             var current = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int currentCount = 0;
             foreach (Globals.File f in Globals.Files)
             {
@@ -49,6 +50,8 @@ namespace Selrifen.Patcher.Source_files
                 if (rest.Length == 0 || rest.IndexOf('/') >= 0) continue;
                 currentCount++;
                 current.Add(rest);
+                Match listed = ChunkRegex.Match(rest);
+                if (listed.Success) names.Add(listed.Groups[1].Value);
 
                 // Sans toutes les pieces du nouveau catalogue le pack ne se
                 // recompose pas : on ne supprime rien
@@ -69,7 +72,7 @@ namespace Selrifen.Patcher.Source_files
 
                 Match m = ChunkRegex.Match(name);
                 if (!m.Success) continue; // ne vient pas du catalogue
-                if (!current.Contains(m.Groups[1].Value)) continue; // pack absent du catalogue
+                if (!names.Contains(m.Groups[1].Value)) continue; // pack absent du catalogue
                 if (current.Contains(name)) continue; // encore l'emplacement du crc courant
                 if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) continue;
 
