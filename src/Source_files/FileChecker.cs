@@ -152,7 +152,7 @@ namespace Selrifen.Patcher.Source_files
         static string Hash(string name, Action<long> progress)
         {
             var hashBuffer = new byte[1024 * 1024];
-            using (var crc = new Cyclic.Redundancy.Check.CRC())
+            using (var crc = new Force.Crc32.Crc32Algorithm())
             using (var stream = new FileStream(name, FileMode.Open, FileAccess.Read,
                                                FileShare.ReadWrite, 64 * 1024))
             {

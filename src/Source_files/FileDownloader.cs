@@ -38,7 +38,7 @@ namespace Selrifen.Patcher.Source_files
                 string hash;
                 try
                 {
-                    using (var crc = new Cyclic.Redundancy.Check.CRC())
+                    using (var crc = new Force.Crc32.Crc32Algorithm())
                     using (var response = Updater.Get(Globals.ServerURL + File, 20000))
                     using (var inStream = response.GetResponseStream())
                     using (var outStream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))

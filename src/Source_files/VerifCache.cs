@@ -72,7 +72,7 @@ namespace Selrifen.Patcher.Source_files
             if (!endLine.StartsWith(EndPrefix, StringComparison.Ordinal)) return null;
             string expected = endLine.Substring(EndPrefix.Length);
             // The CRC covers the header and entry lines including their LFs, but not the END line.
-            if (!CrcRegex.IsMatch(expected) || expected != Hex(Cyclic.Redundancy.Check.CRC.Compute(Slice(body, payloadLength)))) return null;
+            if (!CrcRegex.IsMatch(expected) || expected != Hex(Force.Crc32.Crc32Algorithm.Compute(Slice(body, payloadLength)))) return null;
 
             string payload = Encoding.ASCII.GetString(body, 0, payloadLength);
             string[] lines = payload.Split('\n');
@@ -113,7 +113,7 @@ namespace Selrifen.Patcher.Source_files
                     sb.Append(name).Append('\t').Append(e.Size.ToString(CultureInfo.InvariantCulture)).Append('\t').Append(e.Ticks.ToString(CultureInfo.InvariantCulture)).Append('\t').Append(e.Crc).Append('\n');
                 }
                 byte[] payload = Encoding.ASCII.GetBytes(sb.ToString());
-                byte[] suffix = Encoding.ASCII.GetBytes(EndPrefix + Hex(Cyclic.Redundancy.Check.CRC.Compute(payload)) + "\n");
+                byte[] suffix = Encoding.ASCII.GetBytes(EndPrefix + Hex(Force.Crc32.Crc32Algorithm.Compute(payload)) + "\n");
                 // FileMode.Create truncates any temporary file left by an earlier failed save.
                 using (FileStream fs = new FileStream(TempName, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
