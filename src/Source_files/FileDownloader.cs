@@ -23,23 +23,23 @@ namespace Selrifen.Patcher.Source_files
             long lastMeasured = 0;
             var chrono = Stopwatch.StartNew();
 
-            foreach (var File in Globals.OldFiles)
+            foreach (var name in Globals.OldFiles)
             {
                 Updater.ThrowIfCancelled();
-                Updater.CurrentFile = File;
-                if (File.Contains("/")) Directory.CreateDirectory(Path.GetDirectoryName(File));
+                Updater.CurrentFile = name;
+                if (name.Contains("/")) Directory.CreateDirectory(Path.GetDirectoryName(name));
 
                 // Jamais directement dans le fichier du jeu : une coupure
                 // laisserait un fichier a demi copie.
-                var temp = File + TempSuffix;
-                Globals.File meta = expected[File];
+                var temp = name + TempSuffix;
+                Globals.File meta = expected[name];
 
                 long size = 0;
                 string hash;
                 try
                 {
                     using (var crc = new Force.Crc32.Crc32Algorithm())
-                    using (var response = Updater.Get(Globals.ServerURL + File, 20000))
+                    using (var response = Updater.Get(Globals.ServerURL + name, 20000))
                     using (var inStream = response.GetResponseStream())
                     using (var outStream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
@@ -75,24 +75,24 @@ namespace Selrifen.Patcher.Source_files
                     if (size != meta.Size || hash != meta.Hash)
                         throw new InvalidDataException("fichier recu different de la liste");
 
-                    if (System.IO.File.Exists(File))
+                    if (File.Exists(name))
                     {
-                        System.IO.File.SetAttributes(File, FileAttributes.Normal);
-                        System.IO.File.Delete(File);
+                        File.SetAttributes(name, FileAttributes.Normal);
+                        File.Delete(name);
                     }
-                    System.IO.File.Move(temp, File);
+                    File.Move(temp, name);
                 }
                 catch
                 {
                     Updater.EndRequest();
-                    try { if (System.IO.File.Exists(temp)) System.IO.File.Delete(temp); }
+                    try { if (File.Exists(temp)) File.Delete(temp); }
                     catch { }
                     throw;
                 }
 
                 // Le prochain controle trouvera ce fichier a la bonne taille/date
                 // sans avoir a le relire.
-                FileChecker.Remember(File, meta.Hash);
+                FileChecker.Remember(name, meta.Hash);
             }
 
             Updater.CurrentFile = string.Empty;

@@ -7,12 +7,12 @@ namespace Selrifen.Patcher.Source_files
         public ListProcessor() { }
 
         // un nom reserve est sorti de la liste (jamais une erreur)
-        public static void AddFile(string File)
+        public static void AddFile(string line)
         {
             Globals.File result = new Globals.File();
-            result.Name = File.Split(' ')[0];
-            result.Hash = File.Split(' ')[1];
-            result.Size = Convert.ToInt64(File.Split(' ')[2]);
+            result.Name = line.Split(' ')[0];
+            result.Hash = line.Split(' ')[1];
+            result.Size = Convert.ToInt64(line.Split(' ')[2]);
             if (VerifCache.IsReserved(result.Name))
                 return;
             Globals.Files.Add(result);
