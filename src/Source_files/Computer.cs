@@ -4,7 +4,7 @@ namespace Selrifen.Patcher.Source_files
 {
     class Computer
     {
-        public static long Compute(long Size)
+        public static long ComputePercent(long Size)
         {
             if (Globals.fullSize <= 0L) return 100L;
             return Size * 100L / Globals.fullSize;

@@ -65,7 +65,7 @@ namespace Selrifen.Patcher.Source_files
                             }
                             // Pas de BeginInvoke par tampon de 64 Ko : des dizaines d'appels
                             // par seconde saturaient la file de messages. Voir Common.ReportUpdating.
-                            Common.ReportUpdating(Computer.Compute(Globals.completeSize + written), speed);
+                            Common.ReportUpdating(Computer.ComputePercent(Globals.completeSize + written), speed);
                         }
                         crc.TransformFinalBlock(buffer, 0, 0);
                         hash = Common.ToHex(crc.Hash);
