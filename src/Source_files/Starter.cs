@@ -19,11 +19,11 @@ namespace Selrifen.Patcher.Source_files
 
         public static void Start()
         {
-            string exe = Path.Combine(Environment.CurrentDirectory, "Ixnodex.exe");
+            string exe = Path.Combine(Environment.CurrentDirectory, Globals.BinaryName);
 
             if (!File.Exists(exe))
             {
-                MessageBox.Show(Texts.GetText("MISSINGBINARY", "Ixnodex.exe"));
+                MessageBox.Show(Texts.GetText("MISSINGBINARY", Globals.BinaryName));
                 return;
             }
 
