@@ -60,9 +60,9 @@ namespace Selrifen.Patcher.Source_files
                 byte b = body[i];
                 // Only tab, LF and printable ASCII pass, so a file with CR line endings is
                 // rejected.
-                if (b != (byte)'\n' && b != (byte)'\t' && (b < 32 || b > 126)) return null;
+                if (b != '\n' && b != '\t' && (b < 32 || b > 126)) return null;
             }
-            if (body.Length == 0 || body[body.Length - 1] != (byte)'\n') return null;
+            if (body.Length == 0 || body[body.Length - 1] != '\n') return null;
             int end = body.Length - 1;
             // Finds the start of the last line. Example: "LVCACHE 1\n" (10 bytes) plus "END
             // xxxxxxxx\n" gives end 22 and the previous LF at 9, so payloadLength is 10 and
