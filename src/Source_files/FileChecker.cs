@@ -13,7 +13,7 @@ namespace Selrifen.Patcher.Source_files
 
         public FileChecker() { }
 
-        public static void Check(bool full) // Run this before Updater.Download()
+        public static void Check(bool full) // Run this before FileDownloader.DownloadAll()
         {
             var before = full
                 ? new Dictionary<string, VerifCache.Entry>(StringComparer.Ordinal)
