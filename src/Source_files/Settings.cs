@@ -28,11 +28,11 @@ namespace Selrifen.Patcher.Source_files
 
         public static Settings Load()
         {
-            if (System.IO.File.Exists(SettingsFile))
+            if (File.Exists(SettingsFile))
             {
                 try
                 {
-                    string json = System.IO.File.ReadAllText(SettingsFile);
+                    string json = File.ReadAllText(SettingsFile);
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     return serializer.Deserialize<Settings>(json);
                 }
@@ -53,7 +53,7 @@ namespace Selrifen.Patcher.Source_files
             {
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string json = serializer.Serialize(this);
-                System.IO.File.WriteAllText(SettingsFile, json);
+                File.WriteAllText(SettingsFile, json);
             }
             catch
             {
